@@ -24,10 +24,11 @@ namespace TimeClient
         private string loginName = "";
 
         /// <summary>
-        /// Fires every 5000 ms; the server must deliver a heartbeat between two ticks or the
-        /// connection is dropped, so loss is detected within about 10 seconds.
+        /// Fires every 10000 ms, twice the server's heartbeat period; the server must deliver a
+        /// heartbeat between two ticks or the connection is dropped, so loss is detected within
+        /// about 20 seconds.
         /// </summary>
-        private System.Timers.Timer heartbeatTimer = new System.Timers.Timer(5000);
+        private System.Timers.Timer heartbeatTimer = new System.Timers.Timer(10000);
         private bool heartbeatReceived = true;
 
 
@@ -206,8 +207,8 @@ namespace TimeClient
                 
         
         /// <summary>
-        /// Polls the socket and gathers every byte currently available into one message, so a
-        /// message split across reads or two messages arriving together are not separated.
+        /// Polls the socket and reads up to the newline that ends each message, waiting for the
+        /// rest once a message has begun, so each message is decoded whole and alone.
         /// </summary>
         private void Empfange()
         {
@@ -216,11 +217,11 @@ namespace TimeClient
                 try
                 {
                     List<byte> empfangen = new List<byte>();
-                    while (_connection.Available > 0 && _connection.Connected)
+                    while ((_connection.Available > 0 || empfangen.Count > 0) && _connection.Connected)
                     {
                         byte[] b = new byte[1];
-                        // Reads one byte per call; Available only reports what has arrived so far.
-                        _connection.Client.Receive(b, 0, 1, SocketFlags.None);
+                        // Reads one byte per call up to the newline; a closed socket gives 0 bytes.
+                        if (_connection.Client.Receive(b, 0, 1, SocketFlags.None) == 0 || b[0] == '\n') break;
                         empfangen.AddRange(b);
 
                     }            
@@ -311,13 +312,13 @@ namespace TimeClient
         }
 
         /// <summary>
-        /// Serializes the object as UTF-8 text with no length prefix; the receiver relies on
-        /// reading all available bytes at once.
+        /// Serializes the object as UTF-8 text ended by a newline, which Base64 never holds; the
+        /// receiver reads up to it.
         /// </summary>
         private void SendData(object nachricht)
         {
             string nachrichtString = NachrichtenSerializer.SerializeObject(nachricht);
-            byte[] nachrichtByte = Encoding.UTF8.GetBytes(nachrichtString);
+            byte[] nachrichtByte = Encoding.UTF8.GetBytes(nachrichtString + "\n");
             try
             {
                 inStream.Write(nachrichtByte, 0, nachrichtByte.Length);

@@ -133,7 +133,7 @@ namespace TimeServer
             string jsonNachricht = NachrichtenSerializer.SerializeObject(nachrichtenObject);
             foreach (ServerThread client in threads.ToArray()) /* Broadcast */
             {
-                client.Broadcast(Encoding.UTF8.GetBytes(jsonNachricht));
+                client.Broadcast(Encoding.UTF8.GetBytes(jsonNachricht + "\n"));
             }
         }
 
@@ -145,7 +145,7 @@ namespace TimeServer
 
             if (result.Count() == 1)
             {
-                result.First<ServerThread>().Broadcast(Encoding.UTF8.GetBytes(jsonNachricht));
+                result.First<ServerThread>().Broadcast(Encoding.UTF8.GetBytes(jsonNachricht + "\n"));
                 return true;
             }
             else return false;
@@ -178,6 +178,8 @@ namespace TimeServer
 
                     newClient.ClientDisconnected += new ClientEventHandler(ClientThread_ClientDisconnected);
                     threads.Add(newClient);
+                    /* erst in der Liste starten, damit der Client die eigene Begrüßung erhält */
+                    newClient.mainThread.Start();
                 }
                 catch (Exception e)
                 {

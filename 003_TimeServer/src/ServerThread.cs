@@ -44,7 +44,7 @@ namespace TimeServer
     internal class ServerThread
     {
         public System.Timers.Timer heartbeatTimer;
-        private Thread mainThread;
+        public Thread mainThread;
         public bool stop = false;
         public bool running = false;
         private TcpClient connection = null;
@@ -66,7 +66,6 @@ namespace TimeServer
 
             IP = ((IPEndPoint)connection.Client.RemoteEndPoint).Address;
             mainThread = new Thread(Run);
-            mainThread.Start();
             heartbeatTimer = new System.Timers.Timer(5000);
             heartbeatTimer.Elapsed += HeartbeatTimer_Elapsed;
             heartbeatTimer.Enabled = true;
@@ -82,7 +81,7 @@ namespace TimeServer
                     gesendet = DateTime.Now
                 };
                 string jsonNachricht = NachrichtenSerializer.SerializeObject(nachricht);
-                Broadcast(Encoding.UTF8.GetBytes(jsonNachricht));
+                Broadcast(Encoding.UTF8.GetBytes(jsonNachricht + "\n"));
             }
             else
             {
@@ -103,15 +102,17 @@ namespace TimeServer
  
         private void Run()
         {
+            running = true;
             bool connected = true;
             while (connection.Connected & connected && _connected)
             {
                 List<byte> data = new List<byte>();
-                while (connection.Available > 0 && connection.Connected)
+                /* Liest bis zum Zeilenende jeder Nachricht; hat eine Nachricht begonnen, wird auf den Rest gewartet */
+                while ((connection.Available > 0 || data.Count > 0) && connection.Connected)
                 {
                     NetworkStream stream = connection.GetStream();
                     byte[] temp = new byte[1];
-                    connection.Client.Receive(temp, 0, 1, SocketFlags.None);
+                    if (connection.Client.Receive(temp, 0, 1, SocketFlags.None) == 0 || temp[0] == '\n') break;
                     data.AddRange(temp);            
                 }
                 
@@ -168,15 +169,16 @@ namespace TimeServer
                         OnClientDisconnected(new ClientEventArgs(this, this.IP + " " + ((DisconnectNachricht)nachricht).Nachricht));
                         Program.SendMessage(nachricht);
                     }
-                    connected = !stop;
                     #endregion
                 }
+                connected = !stop;
 
             }
             if (!stop)
             {
                 OnClientDisconnected(new ClientEventArgs(this, "Client {0} hat die Verbindung getrennt."));
             }
+            running = false;
         }
 
         public void Broadcast(byte[] data)
