@@ -73,9 +73,9 @@ namespace Tests
         /// <summary>
         /// Gibt die erste noch nicht gelesene Zeile zurück, die text enthält
         /// </summary>
-        public string WarteAuf(string text, int sekunden = 20)
+        public string WarteAuf(string text)
         {
-            DateTime ende = DateTime.Now.AddSeconds(sekunden);
+            DateTime ende = DateTime.Now.AddSeconds(20);
             string zeile;
             while (zeilen.TryTake(out zeile, (int)Math.Max(0, (ende - DateTime.Now).TotalMilliseconds)))
             {
@@ -87,9 +87,9 @@ namespace Tests
 
         public string Ausgabe { get { return string.Join("\n", ausgabe); } }
 
-        public bool Beendet(int sekunden = 20)
+        public bool Beendet()
         {
-            return process.WaitForExit(sekunden * 1000);
+            return process.WaitForExit(20000);
         }
 
         public void Dispose()
