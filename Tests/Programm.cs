@@ -25,13 +25,13 @@ namespace Tests
         private readonly List<string> ausgabe = new List<string>();
 
         /// <summary>
-        /// Mit host wird eine Config.ini für den Server in den Ordner geschrieben
+        /// Mit host wird eine Config.ini für den Server in den Ordner geschrieben; ohne port bleibt der Port darin leer
         /// </summary>
         public Programm(string exe, string host = null, int port = 0)
         {
             Directory.CreateDirectory(Ordner);
             Port = port;
-            if (host != null) File.WriteAllText(Path.Combine(Ordner, "Config.ini"), "[Connection]\nHost=" + host + "\nPort=" + port + "\n");
+            if (host != null) File.WriteAllText(Path.Combine(Ordner, "Config.ini"), "[Connection]\nHost=" + host + "\nPort=" + (port > 0 ? port.ToString() : "") + "\n");
             ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\"")
             {
                 WorkingDirectory = Ordner,

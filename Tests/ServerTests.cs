@@ -19,11 +19,16 @@ namespace Tests
         }
 
         [Fact]
-        public void HostOhneAdresseVerweistAufConfigIni()
+        public void ConfigIniOhneAdresseOderPort()
         {
             using (Programm server = new Programm("TimeServer.exe", "keine-adresse", Programm.FreierPort()))
             {
                 server.WarteAuf("Config.ini");
+            }
+            // ohne gültigen Port bleibt es beim Standardport, ob frei oder belegt
+            using (Programm server = new Programm("TimeServer.exe", "127.0.0.1"))
+            {
+                server.WarteAuf("8080");
             }
         }
 
@@ -153,8 +158,11 @@ namespace Tests
             using (Verbindung bob = new Verbindung(server.Port, "bob"))
             {
                 alice.Empfange<PublicNachricht>(); // bob hat den Chat betreten.
-                bob.Sende(new DisconnectNachricht());
-                Assert.Equal("bob", alice.Empfange<DisconnectNachricht>().Username);
+                bob.Sende(new DisconnectNachricht { Nachricht = "ist weg :-}" });
+                server.WarteAuf("127.0.0.1 ist weg :-}");
+                DisconnectNachricht abmeldung = alice.Empfange<DisconnectNachricht>();
+                Assert.Equal("bob", abmeldung.Username);
+                Assert.Equal("ist weg :-}", abmeldung.Nachricht);
                 server.Eingabe("list");
                 Assert.Equal("Aktuelle Verbindungen: 1", server.WarteAuf("Aktuelle Verbindungen"));
             }

@@ -350,7 +350,7 @@ namespace TimeClient
 
         /// <summary>
         /// Stops the timer first so it cannot close the connection again, then closes the socket
-        /// and aborts both threads, including the calling thread when called from one of them.
+        /// and aborts both threads, the calling thread last when called from one of them.
         /// </summary>
         private void Disconnect()
         {
@@ -358,6 +358,7 @@ namespace TimeClient
             _connected = false;
             
             _connection.Close();
+            if (Thread.CurrentThread == empfangsThread) sendeThread.Abort();
             empfangsThread.Abort();
             sendeThread.Abort();
         }

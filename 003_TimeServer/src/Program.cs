@@ -14,7 +14,7 @@ namespace TimeServer
     class Program
     {
         private static TcpListener listener = null;
-        private static ArrayList threads = new ArrayList();
+        private static ArrayList threads = ArrayList.Synchronized(new ArrayList());
         private static int _port = 8080;
         static private string _host = "";
         static private IniClass inifile = new IniClass();
@@ -25,7 +25,7 @@ namespace TimeServer
 
         static void Main(string[] args)
         {
-            int.TryParse(inifile.IniReadValue("Connection", "Port"), out _port);
+            if (int.TryParse(inifile.IniReadValue("Connection", "Port"), out int port)) _port = port;
             _host = inifile.IniReadValue("Connection", "Host");
             if (IsPortAvailable() && HatNetzwerkKarte())
             {
@@ -50,10 +50,10 @@ namespace TimeServer
                 string command = "";
                 while (!command.ToLower().Equals("stop"))
                 {
-                    command = Console.ReadLine();
+                    command = Console.ReadLine() ?? "stop";
                     if (!commands.Contains(command.ToLower())) Console.WriteLine("Unbekannter Befehl: " + command);
-                    if (command.Equals("list")) { ListConnected(); }
-                    else if (command.Equals("kick"))
+                    if (command.ToLower().Equals("list")) { ListConnected(); }
+                    else if (command.ToLower().Equals("kick"))
                     {
                         ListConnected();
                         Console.WriteLine("Geben Sie die Verbindungs-ID des zu kickenenden Clienten ein" +
@@ -62,24 +62,24 @@ namespace TimeServer
                         do
                         {
                             int VerbindungsID;
-                            input = Console.ReadLine();
+                            input = Console.ReadLine() ?? "exit";
                             int.TryParse(input, out VerbindungsID);
                             if (VerbindungsID > 0 && !input.Equals("exit"))
                             {
-                                IEnumerable<ServerThread> result = threads.Cast<ServerThread>().Where(client => (client.VerbindungsID == VerbindungsID));
+                                IEnumerable<ServerThread> result = threads.ToArray().Cast<ServerThread>().Where(client => (client.VerbindungsID == VerbindungsID));
 
                                 if (result.Count() == 1) result.First<ServerThread>().Kick();
                                 else Console.WriteLine("Ungültige Verbindungs-ID!");
                             }
                         } while (!input.Equals("exit"));
                     }
-                    else if (command.Equals("send"))
+                    else if (command.ToLower().Equals("send"))
                     {
                         string input = "";
                         do
                         {
                             Console.WriteLine("Nachricht Eingeben:");
-                            input = Console.ReadLine();
+                            input = Console.ReadLine() ?? "exit";
                             if (!input.Equals("exit"))
                             {
                                 PublicNachricht nachricht = new PublicNachricht()
@@ -93,12 +93,12 @@ namespace TimeServer
 
                         } while (!input.Equals("exit"));
                     }
-                    else if (command.Equals("uptime"))
+                    else if (command.ToLower().Equals("uptime"))
                     {
                         TimeSpan time = DateTime.Now - serverStarted;
                         Console.WriteLine(time);
                     }
-                    else if (command.Equals("help"))
+                    else if (command.ToLower().Equals("help"))
                     {
                         Console.WriteLine("Verfügbare Befehle:");
                         foreach (string hilfe in commands)
@@ -107,8 +107,8 @@ namespace TimeServer
                         }
                     }
                 }
-                listener.Stop();
                 thread.Abort();
+                listener.Stop();
                 foreach (ServerThread client in threads.ToArray())
                 {
                     Console.WriteLine("Trenne Verbindung: {0} - {1}", client.IP, client.loginName);
@@ -141,7 +141,7 @@ namespace TimeServer
         {
             string jsonNachricht = NachrichtenSerializer.SerializeObject(nachrichtenObject);
 
-            IEnumerable<ServerThread> result = threads.Cast<ServerThread>().Where(empfänger => (empfänger.VerbindungsID == VerbindungsID));
+            IEnumerable<ServerThread> result = threads.ToArray().Cast<ServerThread>().Where(empfänger => (empfänger.VerbindungsID == VerbindungsID));
 
             if (result.Count() == 1)
             {

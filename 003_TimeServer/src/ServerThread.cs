@@ -91,7 +91,7 @@ namespace TimeServer
 
         protected virtual void OnClientDisconnected(ClientEventArgs e)
         {
-            Console.WriteLine(e.Message, IP);
+            Console.WriteLine(e.Message.Replace("{0}", IP.ToString()));
             heartbeatTimer.Close();
             heartbeatTimer.Dispose();
             _connected = false; 
@@ -174,7 +174,7 @@ namespace TimeServer
                 connected = !stop;
 
             }
-            if (!stop)
+            if (!stop && _connected)
             {
                 OnClientDisconnected(new ClientEventArgs(this, "Client {0} hat die Verbindung getrennt."));
             }
