@@ -130,22 +130,22 @@ namespace TimeServer
 
         public static void SendMessage(object nachrichtenObject)
         {
-            string jsonNachricht = NachrichtenSerializer.SerializeObject(nachrichtenObject);
+            string nachrichtString = NachrichtenSerializer.SerializeObject(nachrichtenObject);
             foreach (ServerThread client in threads.ToArray()) /* Broadcast */
             {
-                client.Broadcast(Encoding.UTF8.GetBytes(jsonNachricht + "\n"));
+                client.Broadcast(Encoding.UTF8.GetBytes(nachrichtString + "\n"));
             }
         }
 
         public static bool SendMessage(object nachrichtenObject, int VerbindungsID)
         {
-            string jsonNachricht = NachrichtenSerializer.SerializeObject(nachrichtenObject);
+            string nachrichtString = NachrichtenSerializer.SerializeObject(nachrichtenObject);
 
             IEnumerable<ServerThread> result = threads.ToArray().Cast<ServerThread>().Where(empfänger => (empfänger.VerbindungsID == VerbindungsID));
 
             if (result.Count() == 1)
             {
-                result.First<ServerThread>().Broadcast(Encoding.UTF8.GetBytes(jsonNachricht + "\n"));
+                result.First<ServerThread>().Broadcast(Encoding.UTF8.GetBytes(nachrichtString + "\n"));
                 return true;
             }
             else return false;

@@ -80,8 +80,8 @@ namespace TimeServer
                 {
                     gesendet = DateTime.Now
                 };
-                string jsonNachricht = NachrichtenSerializer.SerializeObject(nachricht);
-                Broadcast(Encoding.UTF8.GetBytes(jsonNachricht + "\n"));
+                string nachrichtString = NachrichtenSerializer.SerializeObject(nachricht);
+                Broadcast(Encoding.UTF8.GetBytes(nachrichtString + "\n"));
             }
             else
             {
@@ -116,12 +116,12 @@ namespace TimeServer
                     data.AddRange(temp);            
                 }
                 
-                string jsonNachricht = Encoding.UTF8.GetString(data.ToArray());
+                string nachrichtString = Encoding.UTF8.GetString(data.ToArray());
 
-                if (!string.IsNullOrWhiteSpace(jsonNachricht))
+                if (!string.IsNullOrWhiteSpace(nachrichtString))
                 {
                     #region Einkommende Nachrichten
-                    object nachricht = NachrichtenSerializer.DeserializeObject(jsonNachricht);
+                    object nachricht = NachrichtenSerializer.DeserializeObject(nachrichtString);
 
                     if (nachricht.GetType() == typeof(LoginNachricht))
                     {
