@@ -166,7 +166,6 @@ namespace TimeServer
             while (true)
             {
                 TcpClient client = listener.AcceptTcpClient();
-                NetworkStream stream = client.GetStream();
 
                 try
                 {

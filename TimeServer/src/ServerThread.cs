@@ -110,7 +110,6 @@ namespace TimeServer
                 /* Liest bis zum Zeilenende jeder Nachricht; hat eine Nachricht begonnen, wird auf den Rest gewartet */
                 while ((connection.Available > 0 || data.Count > 0) && connection.Connected)
                 {
-                    NetworkStream stream = connection.GetStream();
                     byte[] temp = new byte[1];
                     if (connection.Client.Receive(temp, 0, 1, SocketFlags.None) == 0 || temp[0] == '\n') break;
                     data.AddRange(temp);            
